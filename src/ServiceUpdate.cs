@@ -389,6 +389,7 @@ namespace WelviFen
                                                     foreach (FileInfo NextFile in TheFolder.GetFiles("*.*"))
                                                     {
                                                         GLog.WriteLog("许可服务 更新： " + Path.Combine(workPath, NextFile.Name));
+                                                        File.Delete(Path.Combine(workPath, NextFile.Name));
                                                         File.Move(Path.Combine(updatePath, NextFile.Name), Path.Combine(workPath, NextFile.Name));
                                                     }
 

@@ -38,6 +38,7 @@ namespace WelviFen.Tests
             string port = FreePort().ToString();
             Run("bash", Path.Combine(mStubs, "layout.sh"), Service, port, Build).WaitForExit();
             File.WriteAllText(Path.Combine(Service, "Server.config"), "old");
+            File.WriteAllText(Path.Combine(License, "LicenseService.exe.config"), "old");
             Directory.CreateDirectory(Path.Combine(Service, "Log"));
             File.WriteAllText(Path.Combine(Service, "Log", "Debug.do"), "");
 
@@ -45,7 +46,8 @@ namespace WelviFen.Tests
             MakePackage(Path.Combine(platform, "WelviFen_9.0.0.0.zip"), "EVMETORKeyService.exe", "Server.exe", "Server.BLL.dll",
                         "WelviFen.exe", "Server.config", "ICSharpCode.SharpZipLib.dll",
                         "YunGuanJiaInstaller/Setup.exe", "YunGuanJiaInstaller/ICSharpCode.SharpZipLib.dll");
-            MakePackage(Path.Combine(platform, "EVMETORLicenseUpdate_9.0.0.0.zip"), "LicenseService.exe", "ServiceConfig.exe", "License.dll");
+            MakePackage(Path.Combine(platform, "EVMETORLicenseUpdate_9.0.0.0.zip"), "LicenseService.exe", "ServiceConfig.exe", "License.dll",
+                        "LicenseService.exe.config");
 
             Process server = Run("tail", "-f", Path.Combine(Service, "Server.exe"));
             Process hosts = Run("python3", Path.Combine(mStubs, "hosts.py"), port, Path.Combine(Root, "platform"));
@@ -180,6 +182,7 @@ namespace WelviFen.Tests
                 Assert.Equal("", mRun.Read("License", "Backup", file));
             }
             Assert.Equal("new", mRun.Read("License", "License.dll"));
+            Assert.Equal("new", mRun.Read("License", "LicenseService.exe.config"));
             Assert.True(File.Exists(Path.Combine(mRun.License, "LicenseServiceUpdate.zip")));
             Assert.Equal("Running", mRun.Read("Services", "EVMETORLicenseService"));
         }
