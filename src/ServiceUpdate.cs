@@ -1043,21 +1043,23 @@ namespace WelviFen
 
         public static bool ServiceStart(string serviceName)
         {
-            ServiceController service = new ServiceController(serviceName);
-            if ((service.Status != ServiceControllerStatus.Running) &&
-                    (service.Status != ServiceControllerStatus.StartPending))
+            using (ServiceController service = new ServiceController(serviceName))
             {
-                service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running);
-                if (service.Status == ServiceControllerStatus.Running)
+                if ((service.Status != ServiceControllerStatus.Running) &&
+                        (service.Status != ServiceControllerStatus.StartPending))
                 {
-                    service.Close();
-                    return true;
-                }
+                    service.Start();
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    if (service.Status == ServiceControllerStatus.Running)
+                    {
+                        service.Close();
+                        return true;
+                    }
 
+                }
+                service.Close();
+                return false;
             }
-            service.Close();
-            return false;
         }
 
         public static bool ServiceStop(string serviceName)

@@ -42,7 +42,7 @@ namespace System.ServiceProcess
         }
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private static readonly string mFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Services");
 
@@ -79,8 +79,16 @@ namespace System.ServiceProcess
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
         {
+            WaitForStatus(desiredStatus, TimeSpan.MaxValue);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime start = DateTime.UtcNow;
             while (Status != desiredStatus)
             {
+                if (DateTime.UtcNow - start > timeout)
+                    throw new TimeoutException("Service " + ServiceName + " did not reach " + desiredStatus);
                 Thread.Sleep(250);
             }
         }
