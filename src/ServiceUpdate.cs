@@ -24,7 +24,7 @@ namespace WelviFen
         private static int mServerPort = 11108;
         private static bool mIsTest = false;
 
-        private readonly string SOFTKEY_SERVICE_NANE = "EVMETORKeyService";
+        private readonly string SOFTKEY_SERVICE_NAME = "EVMETORKeyService";
         private readonly string SOFTKEY_SERVICE_EXE = "EVMETORKeyService.exe";
         private readonly string SOFTKEY_SERVER_EXE = "Server.exe";
 
@@ -40,7 +40,7 @@ namespace WelviFen
         // 成都平台
         private readonly string PlatformFileUrl5 = "http://sk5.platform.example:8468";
 
-        volatile bool mThreadStoped = false;
+        volatile bool mThreadStopped = false;
 
         public ServiceUpdate()
         {
@@ -76,7 +76,7 @@ namespace WelviFen
             }
 
             mIsWorking = true;
-            mThreadStoped = false;
+            mThreadStopped = false;
 
             mThread = new Thread(new ThreadStart(UpdateWork));
             mThread.Start();
@@ -88,7 +88,7 @@ namespace WelviFen
             {
                 mIsWorking = false;
 
-                while (!mThreadStoped)
+                while (!mThreadStopped)
                 {
                     try
                     {
@@ -129,13 +129,13 @@ namespace WelviFen
 
                 try
                 {
-                    if (ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                    if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                     {
-                        if (!ServiceIsRunning(SOFTKEY_SERVICE_NANE))
+                        if (!ServiceIsRunning(SOFTKEY_SERVICE_NAME))
                         {
-                            if (ServiceStart(SOFTKEY_SERVICE_NANE))
+                            if (ServiceStart(SOFTKEY_SERVICE_NAME))
                             {
-                                GLog.WriteLog("WelviFen 开启服务: " + SOFTKEY_SERVICE_NANE);
+                                GLog.WriteLog("WelviFen 开启服务: " + SOFTKEY_SERVICE_NAME);
                             }
                         }
 
@@ -467,7 +467,7 @@ namespace WelviFen
                 }
             }
 
-            mThreadStoped = true;
+            mThreadStopped = true;
 
             GLog.WriteLog("WelviFen 结束\r\n\r\n\r\n");
 
@@ -1071,10 +1071,10 @@ namespace WelviFen
                 service.WaitForStatus(ServiceControllerStatus.Stopped);
 
             }
-            bool bresul = service.Status == ServiceControllerStatus.Stopped;
+            bool result = service.Status == ServiceControllerStatus.Stopped;
 
             service.Close();
-            return bresul;
+            return result;
         }
 
         public static bool ServiceIsRunning(string serviceName)
@@ -1102,7 +1102,7 @@ namespace WelviFen
 
                 AssemblyInstaller1.Dispose();
 
-                GLog.WriteLog("WelviFen 完成安装服务: " + SOFTKEY_SERVICE_NANE);
+                GLog.WriteLog("WelviFen 完成安装服务: " + SOFTKEY_SERVICE_NAME);
             }
             catch (Exception ex)
             {
@@ -1133,7 +1133,7 @@ namespace WelviFen
         {
             try
             {
-                if (!ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                if (!ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                 {
                     System.Collections.IDictionary mySavedState = new System.Collections.Hashtable();
 
@@ -1144,13 +1144,13 @@ namespace WelviFen
                     }
                 }
 
-                if (ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                 {
-                    if (!ServiceIsRunning(SOFTKEY_SERVICE_NANE))
+                    if (!ServiceIsRunning(SOFTKEY_SERVICE_NAME))
                     {
-                        if (ServiceStart(SOFTKEY_SERVICE_NANE))
+                        if (ServiceStart(SOFTKEY_SERVICE_NAME))
                         {
-                            GLog.WriteLog("WelviFen 开启服务: " + SOFTKEY_SERVICE_NANE);
+                            GLog.WriteLog("WelviFen 开启服务: " + SOFTKEY_SERVICE_NAME);
                         }
                     }
                 }
@@ -1165,13 +1165,13 @@ namespace WelviFen
         {
             try
             {
-                GLog.WriteLog("准备停止软锁服务: " + SOFTKEY_SERVICE_NANE);
-                if (ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                GLog.WriteLog("准备停止软锁服务: " + SOFTKEY_SERVICE_NAME);
+                if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                 {
-                    if (ServiceIsRunning(SOFTKEY_SERVICE_NANE))
+                    if (ServiceIsRunning(SOFTKEY_SERVICE_NAME))
                     {
-                        ServiceStop(SOFTKEY_SERVICE_NANE);
-                        GLog.WriteLog("完成停止软锁服务:" + SOFTKEY_SERVICE_NANE);
+                        ServiceStop(SOFTKEY_SERVICE_NAME);
+                        GLog.WriteLog("完成停止软锁服务:" + SOFTKEY_SERVICE_NAME);
                     }
                 }
             }
