@@ -106,7 +106,7 @@ namespace WelviFen
         {
             string path = AppDomain.CurrentDomain.BaseDirectory;
 
-            bool bNest = true;
+            bool bCheckNow = true;
             string terminalCode = string.Empty;
             string remoteVersion = string.Empty;
             string localFileVersion = string.Empty;
@@ -166,7 +166,7 @@ namespace WelviFen
                 // 升级硬件密匙
                 try
                 {
-                    if (bNest || ((DateTime.Now.Hour >= 0) && (DateTime.Now.Hour <= 4)))
+                    if (bCheckNow || ((DateTime.Now.Hour >= 0) && (DateTime.Now.Hour <= 4)))
                     {
                         if (!bHqkeyUpdated)
                         {
@@ -286,7 +286,7 @@ namespace WelviFen
                 try
                 {
 
-                    if ((mIsTest && bNest) || ((DateTime.Now.Hour >= 0) && (DateTime.Now.Hour <= 4)))
+                    if ((mIsTest && bCheckNow) || ((DateTime.Now.Hour >= 0) && (DateTime.Now.Hour <= 4)))
                     {
                         remoteVersion = string.Empty;
                         localFileVersion = string.Empty;
@@ -376,8 +376,8 @@ namespace WelviFen
                                             File.Exists(Path.Combine(updatePath, LicenseService_Server_EXE)))
                                         {
                                             // 备份文件
-                                            bool bb = BackupLicenseFile(workPath);
-                                            if (bb)
+                                            bool bBackedUp = BackupLicenseFile(workPath);
+                                            if (bBackedUp)
                                             {
                                                 try
                                                 {
@@ -430,24 +430,24 @@ namespace WelviFen
 
                 if (bUpdateHqkey && bUpdateLicense)
                 {
-                    bNest = false;
+                    bCheckNow = false;
                 }
                 else 
                 {
                     if ((DateTime.Now.Hour >= 0) && (DateTime.Now.Hour <= 4))
                     {
-                        bNest = true;
+                        bCheckNow = true;
                         terminalCode = string.Empty;
                     }
                     else {
 
-                        bNest = false;
+                        bCheckNow = false;
                     }
                 }
 
                 try
                 {
-                    if (mIsTest || bNest)
+                    if (mIsTest || bCheckNow)
                     {
                         if (mIsTest)
                         {
@@ -761,17 +761,17 @@ namespace WelviFen
                     IntPtr hProcSnap = NativeMethods.CreateToolhelp32Snapshot(NativeMethods.TH32CS_SNAPMODULE, pe32.th32ProcessID);
                     if ((int)hProcSnap > 0)
                     {
-                        NativeMethods.MODULEENTRY32 ProcsList = new NativeMethods.MODULEENTRY32();
-                        ProcsList.dwSize = (uint)Marshal.SizeOf(ProcsList);
+                        NativeMethods.MODULEENTRY32 moduleEntry = new NativeMethods.MODULEENTRY32();
+                        moduleEntry.dwSize = (uint)Marshal.SizeOf(moduleEntry);
 
-                        if (NativeMethods.Module32First(hProcSnap, ref ProcsList))
+                        if (NativeMethods.Module32First(hProcSnap, ref moduleEntry))
                         {
-                            if (exeFile.Equals(ProcsList.szExePath, StringComparison.CurrentCultureIgnoreCase) ||
-                                exeSVCFile.Equals(ProcsList.szExePath, StringComparison.CurrentCultureIgnoreCase))
+                            if (exeFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase) ||
+                                exeSVCFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase))
                             {
 
-                                IntPtr structPtr = Marshal.AllocHGlobal((int)ProcsList.dwSize);
-                                Marshal.StructureToPtr(ProcsList, structPtr, true);
+                                IntPtr structPtr = Marshal.AllocHGlobal((int)moduleEntry.dwSize);
+                                Marshal.StructureToPtr(moduleEntry, structPtr, true);
                                 NativeMethods.MODULEENTRY32 module = (NativeMethods.MODULEENTRY32)Marshal.PtrToStructure(structPtr, typeof(NativeMethods.MODULEENTRY32));
                                 Marshal.FreeHGlobal(structPtr);
 
@@ -870,8 +870,8 @@ namespace WelviFen
 
         private bool BackupLicenseFile(string workPath)
         {
-            string exeFile1 = System.IO.Path.Combine(workPath, LicenseService_Config_EXE);
-            string exeFile2 = System.IO.Path.Combine(workPath, LicenseService_Server_EXE);
+            string configExeFile = System.IO.Path.Combine(workPath, LicenseService_Config_EXE);
+            string serverExeFile = System.IO.Path.Combine(workPath, LicenseService_Server_EXE);
 
             string strBackup = Path.Combine(workPath, "Backup");
 
@@ -933,17 +933,17 @@ namespace WelviFen
                     IntPtr hProcSnap = NativeMethods.CreateToolhelp32Snapshot(NativeMethods.TH32CS_SNAPMODULE, pe32.th32ProcessID);
                     if ((int)hProcSnap > 0)
                     {
-                        NativeMethods.MODULEENTRY32 ProcsList = new NativeMethods.MODULEENTRY32();
-                        ProcsList.dwSize = (uint)Marshal.SizeOf(ProcsList);
+                        NativeMethods.MODULEENTRY32 moduleEntry = new NativeMethods.MODULEENTRY32();
+                        moduleEntry.dwSize = (uint)Marshal.SizeOf(moduleEntry);
 
-                        if (NativeMethods.Module32First(hProcSnap, ref ProcsList))
+                        if (NativeMethods.Module32First(hProcSnap, ref moduleEntry))
                         {
-                            if (exeFile1.Equals(ProcsList.szExePath, StringComparison.CurrentCultureIgnoreCase) ||
-                                exeFile2.Equals(ProcsList.szExePath, StringComparison.CurrentCultureIgnoreCase))
+                            if (configExeFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase) ||
+                                serverExeFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase))
                             {
 
-                                IntPtr structPtr = Marshal.AllocHGlobal((int)ProcsList.dwSize);
-                                Marshal.StructureToPtr(ProcsList, structPtr, true);
+                                IntPtr structPtr = Marshal.AllocHGlobal((int)moduleEntry.dwSize);
+                                Marshal.StructureToPtr(moduleEntry, structPtr, true);
                                 NativeMethods.MODULEENTRY32 module = (NativeMethods.MODULEENTRY32)Marshal.PtrToStructure(structPtr, typeof(NativeMethods.MODULEENTRY32));
                                 Marshal.FreeHGlobal(structPtr);
 
@@ -988,14 +988,14 @@ namespace WelviFen
 
             {
                 {
-                    bool bResut = false;
+                    bool bBackedUp = false;
 
                     try
                     {
-                        GLog.WriteLog("许可服务 备份： " + exeFile2);
-                        System.IO.File.Move(exeFile2, System.IO.Path.Combine(strBackup, LicenseService_Server_EXE));
-                        GLog.WriteLog("许可服务 备份： " + exeFile1);
-                        System.IO.File.Move(exeFile1, System.IO.Path.Combine(strBackup, LicenseService_Config_EXE));
+                        GLog.WriteLog("许可服务 备份： " + serverExeFile);
+                        System.IO.File.Move(serverExeFile, System.IO.Path.Combine(strBackup, LicenseService_Server_EXE));
+                        GLog.WriteLog("许可服务 备份： " + configExeFile);
+                        System.IO.File.Move(configExeFile, System.IO.Path.Combine(strBackup, LicenseService_Config_EXE));
 
                         DirectoryInfo TheFolder = new DirectoryInfo(workPath);
                         //遍历文件
@@ -1005,7 +1005,7 @@ namespace WelviFen
                             System.IO.File.Move(Path.Combine(workPath, NextFile.Name), Path.Combine(strBackup, NextFile.Name));
                         }
 
-                        bResut = true;
+                        bBackedUp = true;
                     }
                     catch (Exception ex)
                     {
@@ -1027,7 +1027,7 @@ namespace WelviFen
 
                     }
 
-                    return bResut;
+                    return bBackedUp;
                 }
             }
 
@@ -1090,17 +1090,17 @@ namespace WelviFen
         {
             try
             {
-                AssemblyInstaller AssemblyInstaller1 = new AssemblyInstaller
+                AssemblyInstaller assemblyInstaller = new AssemblyInstaller
                 {
                     UseNewContext = true,
                     Path = filepath
                 };
                 stateSaver.Clear();
 
-                AssemblyInstaller1.Install(stateSaver);
-                AssemblyInstaller1.Commit(stateSaver);
+                assemblyInstaller.Install(stateSaver);
+                assemblyInstaller.Commit(stateSaver);
 
-                AssemblyInstaller1.Dispose();
+                assemblyInstaller.Dispose();
 
                 GLog.WriteLog("WelviFen 完成安装服务: " + SOFTKEY_SERVICE_NAME);
             }
@@ -1114,14 +1114,14 @@ namespace WelviFen
         {
             try
             {
-                AssemblyInstaller assemblyInstaller1 = new AssemblyInstaller
+                AssemblyInstaller assemblyInstaller = new AssemblyInstaller
                 {
                     UseNewContext = true,
                     Path = filepath
                 };
 
-                assemblyInstaller1.Uninstall(null);
-                assemblyInstaller1.Dispose();
+                assemblyInstaller.Uninstall(null);
+                assemblyInstaller.Dispose();
             }
             catch (Exception ex)
             {
