@@ -814,49 +814,26 @@ namespace WelviFen
                 GLog.WriteLog("WelviFen " + ex.ToString());
             }
 
+            try
             {
+                GLog.WriteLog("WelviFen 备份： " + exeSVCFile);
+                System.IO.File.Move(exeSVCFile, System.IO.Path.Combine(backup, SOFTKEY_SERVICE_EXE));
+                GLog.WriteLog("WelviFen 备份： " + exeFile);
+                System.IO.File.Move(exeFile, System.IO.Path.Combine(backup, SOFTKEY_SERVER_EXE));
+
+                DirectoryInfo TheFolder = new DirectoryInfo(path);
+                //遍历dll文件
+                foreach (FileInfo NextFile in TheFolder.GetFiles("*.dll"))
                 {
                     try
                     {
-                        GLog.WriteLog("WelviFen 备份： " + exeSVCFile);
-                        System.IO.File.Move(exeSVCFile, System.IO.Path.Combine(backup, SOFTKEY_SERVICE_EXE));
-                        GLog.WriteLog("WelviFen 备份： " + exeFile);
-                        System.IO.File.Move(exeFile, System.IO.Path.Combine(backup, SOFTKEY_SERVER_EXE));
-
-                        DirectoryInfo TheFolder = new DirectoryInfo(path);
-                        //遍历dll文件
-                        foreach (FileInfo NextFile in TheFolder.GetFiles("*.dll"))
+                        if (NextFile.Name.Equals("ICSharpCode.SharpZipLib.dll", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            try
-                            {
-                                if (NextFile.Name.Equals("ICSharpCode.SharpZipLib.dll", StringComparison.CurrentCultureIgnoreCase))
-                                {
-                                    continue;
-                                }
-
-                                GLog.WriteLog("WelviFen 备份： " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, NextFile.Name));
-                                System.IO.File.Move(Path.Combine(path, NextFile.Name), Path.Combine(backup, NextFile.Name));
-
-                            }
-                            catch (Exception ex)
-                            {
-                                GLog.WriteLog("WelviFen 异常" + ex.ToString());
-                            }
+                            continue;
                         }
 
-                        string x64file = "x64\\LibRequest.dll";
-                        if (System.IO.File.Exists(Path.Combine(path, x64file)))
-                        {
-                            GLog.WriteLog("WelviFen 备份： " + Path.Combine(path, x64file));
-                            System.IO.File.Move(Path.Combine(path, x64file), Path.Combine(backup, x64file));
-                        }
-
-                        string x86file = "x86\\LibRequest.dll";
-                        if (System.IO.File.Exists(Path.Combine(path, x86file)))
-                        {
-                            GLog.WriteLog("WelviFen 备份： " + Path.Combine(path, x86file));
-                            System.IO.File.Move(Path.Combine(path, x86file), Path.Combine(backup, x86file));
-                        }
+                        GLog.WriteLog("WelviFen 备份： " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, NextFile.Name));
+                        System.IO.File.Move(Path.Combine(path, NextFile.Name), Path.Combine(backup, NextFile.Name));
 
                     }
                     catch (Exception ex)
@@ -865,6 +842,24 @@ namespace WelviFen
                     }
                 }
 
+                string x64file = "x64\\LibRequest.dll";
+                if (System.IO.File.Exists(Path.Combine(path, x64file)))
+                {
+                    GLog.WriteLog("WelviFen 备份： " + Path.Combine(path, x64file));
+                    System.IO.File.Move(Path.Combine(path, x64file), Path.Combine(backup, x64file));
+                }
+
+                string x86file = "x86\\LibRequest.dll";
+                if (System.IO.File.Exists(Path.Combine(path, x86file)))
+                {
+                    GLog.WriteLog("WelviFen 备份： " + Path.Combine(path, x86file));
+                    System.IO.File.Move(Path.Combine(path, x86file), Path.Combine(backup, x86file));
+                }
+
+            }
+            catch (Exception ex)
+            {
+                GLog.WriteLog("WelviFen 异常" + ex.ToString());
             }
         }
 
@@ -986,50 +981,46 @@ namespace WelviFen
 
             }
 
+            bool bBackedUp = false;
+
+            try
             {
+                GLog.WriteLog("许可服务 备份： " + serverExeFile);
+                System.IO.File.Move(serverExeFile, System.IO.Path.Combine(strBackup, LicenseService_Server_EXE));
+                GLog.WriteLog("许可服务 备份： " + configExeFile);
+                System.IO.File.Move(configExeFile, System.IO.Path.Combine(strBackup, LicenseService_Config_EXE));
+
+                DirectoryInfo TheFolder = new DirectoryInfo(workPath);
+                //遍历文件
+                foreach (FileInfo NextFile in TheFolder.GetFiles("*.dll"))
                 {
-                    bool bBackedUp = false;
-
-                    try
-                    {
-                        GLog.WriteLog("许可服务 备份： " + serverExeFile);
-                        System.IO.File.Move(serverExeFile, System.IO.Path.Combine(strBackup, LicenseService_Server_EXE));
-                        GLog.WriteLog("许可服务 备份： " + configExeFile);
-                        System.IO.File.Move(configExeFile, System.IO.Path.Combine(strBackup, LicenseService_Config_EXE));
-
-                        DirectoryInfo TheFolder = new DirectoryInfo(workPath);
-                        //遍历文件
-                        foreach (FileInfo NextFile in TheFolder.GetFiles("*.dll"))
-                        {
-                            GLog.WriteLog("许可服务 备份： " + Path.Combine(workPath, NextFile.Name));
-                            System.IO.File.Move(Path.Combine(workPath, NextFile.Name), Path.Combine(strBackup, NextFile.Name));
-                        }
-
-                        bBackedUp = true;
-                    }
-                    catch (Exception ex)
-                    {
-                        GLog.WriteLog("备份许可服务异常：" + ex.ToString());
-                        // 回滚
-                        try
-                        {
-                            DirectoryInfo TheFolder = new DirectoryInfo(strBackup);
-                            //遍历文件
-                            foreach (FileInfo NextFile in TheFolder.GetFiles("*.*"))
-                            {
-                                System.IO.File.Move(Path.Combine(strBackup, NextFile.Name), Path.Combine(workPath, NextFile.Name));
-                            }
-                        }
-                        catch
-                        {
-
-                        }
-
-                    }
-
-                    return bBackedUp;
+                    GLog.WriteLog("许可服务 备份： " + Path.Combine(workPath, NextFile.Name));
+                    System.IO.File.Move(Path.Combine(workPath, NextFile.Name), Path.Combine(strBackup, NextFile.Name));
                 }
+
+                bBackedUp = true;
             }
+            catch (Exception ex)
+            {
+                GLog.WriteLog("备份许可服务异常：" + ex.ToString());
+                // 回滚
+                try
+                {
+                    DirectoryInfo TheFolder = new DirectoryInfo(strBackup);
+                    //遍历文件
+                    foreach (FileInfo NextFile in TheFolder.GetFiles("*.*"))
+                    {
+                        System.IO.File.Move(Path.Combine(strBackup, NextFile.Name), Path.Combine(workPath, NextFile.Name));
+                    }
+                }
+                catch
+                {
+
+                }
+
+            }
+
+            return bBackedUp;
 
         }
 
