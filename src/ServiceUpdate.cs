@@ -769,13 +769,7 @@ namespace WelviFen
                             if (exeFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase) ||
                                 exeSVCFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase))
                             {
-
-                                IntPtr structPtr = Marshal.AllocHGlobal((int)moduleEntry.dwSize);
-                                Marshal.StructureToPtr(moduleEntry, structPtr, true);
-                                NativeMethods.MODULEENTRY32 module = (NativeMethods.MODULEENTRY32)Marshal.PtrToStructure(structPtr, typeof(NativeMethods.MODULEENTRY32));
-                                Marshal.FreeHGlobal(structPtr);
-
-                                exeList.Add(module);
+                                exeList.Add(moduleEntry);
                             }
 
                         }
@@ -936,13 +930,7 @@ namespace WelviFen
                             if (configExeFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase) ||
                                 serverExeFile.Equals(moduleEntry.szExePath, StringComparison.CurrentCultureIgnoreCase))
                             {
-
-                                IntPtr structPtr = Marshal.AllocHGlobal((int)moduleEntry.dwSize);
-                                Marshal.StructureToPtr(moduleEntry, structPtr, true);
-                                NativeMethods.MODULEENTRY32 module = (NativeMethods.MODULEENTRY32)Marshal.PtrToStructure(structPtr, typeof(NativeMethods.MODULEENTRY32));
-                                Marshal.FreeHGlobal(structPtr);
-
-                                exeList.Add(module);
+                                exeList.Add(moduleEntry);
                             }
 
                         }
@@ -1027,9 +1015,8 @@ namespace WelviFen
         public static bool ServiceIsExisted(string serviceName)
         {
             ServiceController[] services = ServiceController.GetServices();
-            bool any = services.Any(s => { return s.ServiceName == serviceName; });
 
-            return any;
+            return services.Any(s => s.ServiceName == serviceName);
         }
 
         public static bool ServiceStart(string serviceName)
