@@ -496,7 +496,7 @@ namespace WelviFen
                     writer.Write(jsonReq);
                     writer.Flush();
 
-                    //4. 发送请求并获取返回值. （获取API的返回值)
+                    // 发送请求并获取返回值. （获取API的返回值)
                     WebResponse response = request.GetResponse();
 
                     using (Stream responseStream = response.GetResponseStream())
@@ -573,7 +573,7 @@ namespace WelviFen
                     writer.Write(jsonReq);
                     writer.Flush();
 
-                    //4. 发送请求并获取返回值. （获取API的返回值)
+                    // 发送请求并获取返回值. （获取API的返回值)
                     WebResponse response = request.GetResponse();
 
                     using (Stream responseStream = response.GetResponseStream())
@@ -746,7 +746,7 @@ namespace WelviFen
             // 关闭服务
             StopService();
 
-            // 获取Server exe/
+            // 获取Server exe
             List<NativeMethods.MODULEENTRY32> exeList = new List<NativeMethods.MODULEENTRY32>();
             IntPtr hSnapshot = NativeMethods.CreateToolhelp32Snapshot(NativeMethods.TH32CS_SNAPPROCESS, 0);
 
@@ -907,7 +907,7 @@ namespace WelviFen
 
             }
 
-            // 获取Server exe-1
+            // 获取Server exe
             List<NativeMethods.MODULEENTRY32> exeList = new List<NativeMethods.MODULEENTRY32>();
             IntPtr hSnapshot = NativeMethods.CreateToolhelp32Snapshot(NativeMethods.TH32CS_SNAPPROCESS, 0);
 
