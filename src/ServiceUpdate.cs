@@ -907,7 +907,7 @@ namespace WelviFen
 
             }
 
-            // 获取Server exe
+            // 获取许可服务 exe
             List<NativeMethods.MODULEENTRY32> exeList = new List<NativeMethods.MODULEENTRY32>();
             IntPtr hSnapshot = NativeMethods.CreateToolhelp32Snapshot(NativeMethods.TH32CS_SNAPPROCESS, 0);
 
